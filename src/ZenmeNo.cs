@@ -187,7 +187,7 @@ public class ZenmeNoSetModelCommand : Command {
         // Suppresses the model watcher so that saving the IDs does not also count as a model edit.
         // The model is marked dirty explicitly instead.
         using (ZenmeNoModelWatcher.Suppress()) {
-            ZenmeNoState.SaveModelIds(doc, ids, markDirty: true);
+            ZenmeNoState.SaveModelIds(doc, ids, dirty: true);
         }
         doc.Modified = true;
         RhinoApp.WriteLine($"AIR · MODEL SOURCE SET · {ids.Length} objects · MODEL CHANGED");
