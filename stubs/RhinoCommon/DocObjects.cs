@@ -43,7 +43,7 @@ namespace Rhino.DocObjects
         public ViewportInfo Viewport { get; }
     }
 
-    /// <summary>A camera: location, target, up, projection, frustum, lens and screen aspect.</summary>
+    /// <summary>A camera: location, target, up, projection, frustum, lens and screen aspect; never changed once made.</summary>
     public sealed class ViewportInfo
     {
         private readonly string _projection;
@@ -82,8 +82,6 @@ namespace Rhino.DocObjects
             (left, right, bottom, top, near, far) = (_frustum[0], _frustum[1], _frustum[2], _frustum[3], _frustum[4], _frustum[5]);
             return near > 0 && far > near;
         }
-
-        internal ViewportInfo Copy() => new(this);
     }
 
     public class RhinoObjectEventArgs : EventArgs

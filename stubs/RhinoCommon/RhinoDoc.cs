@@ -36,7 +36,7 @@ public sealed class RhinoDoc
             NamedViews.Items.Add(new ViewInfo(v.Name, v.Viewport()));
         // The active view starts as the first named view, or a plain perspective without one.
         Views.ActiveView.ActiveViewport.Info = NamedViews.Count > 0
-            ? NamedViews[0].Viewport.Copy()
+            ? NamedViews[0].Viewport
             : new ViewFile("Perspective", new[] { 100.0, -100, 100 }, new[] { 0.0, 0, 0 }, new[] { 0.0, 0, 1 },
                 "perspective", new[] { -0.36, 0.36, -0.24, 0.24, 1, 10000 }, 50, 1.5).Viewport();
     }

@@ -126,7 +126,7 @@ public sealed class RhinoHost
             Output.WriteLine("Named view not found: " + name);
             return Result.Failure;
         }
-        Document.Views.ActiveView.ActiveViewport.Info = view.Viewport.Copy();
+        Document.Views.ActiveView.ActiveViewport.Info = view.Viewport;
         return Result.Success;
     }
 
