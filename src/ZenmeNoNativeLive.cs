@@ -31,6 +31,9 @@ internal static class ZenmeNoNativeLive
     private static string _heartbeatEndpoint = string.Empty;
     private static bool _heartbeatBusy;
     private static int _failures;
+    // Counts live sessions, so a post still in flight from an earlier session leaves this one's
+    // state alone.
+    private static int _session;
 
     internal static bool IsRunning { get { lock (Gate) return _running; } }
 
@@ -59,6 +62,7 @@ internal static class ZenmeNoNativeLive
             _failures = 0;
             _busy = false;
             _heartbeatBusy = false;
+            _session++;
             // Subscribing inside the lock together with setting the flag keeps Start and Stop from
             // interleaving into a double subscription.
             RhinoApp.Idle += OnIdle;
@@ -104,6 +108,7 @@ internal static class ZenmeNoNativeLive
         string endpoint;
         string heartbeatEndpoint;
         bool sendHeartbeat;
+        int session;
         var now = DateTime.UtcNow;
         lock (Gate)
         {
@@ -147,6 +152,7 @@ internal static class ZenmeNoNativeLive
                 // successful post, so a failed post is retried on a later pass.
                 if (!_running || signature == _lastSignature) return;
                 _busy = true;
+                session = _session;
             }
             _ = Task.Run(async () =>
             {
@@ -155,6 +161,7 @@ internal static class ZenmeNoNativeLive
                     await ZenmeNoNative.PostJsonAsync(endpoint, json).ConfigureAwait(false);
                     lock (Gate)
                     {
+                        if (session != _session) return;
                         _lastSignature = signature;
                         _failures = 0;
                     }
@@ -164,6 +171,7 @@ internal static class ZenmeNoNativeLive
                     bool shouldLog;
                     lock (Gate)
                     {
+                        if (session != _session) return;
                         _failures++;
                         // Logs only the first and tenth consecutive failure so a down server does
                         // not flood the command line; a success resets the count.
@@ -179,20 +187,25 @@ internal static class ZenmeNoNativeLive
                 }
                 finally
                 {
-                    lock (Gate) _busy = false;
+                    lock (Gate) if (session == _session) _busy = false;
                 }
             });
         }
         catch (Exception ex)
         {
-            lock (Gate) _busy = false;
-            if (_failures == 0) RhinoApp.WriteLine("AIR · LIVE camera error · " + ex.Message);
+            bool quiet;
+            lock (Gate)
+            {
+                _busy = false;
+                quiet = _failures == 0;
+            }
+            if (quiet) RhinoApp.WriteLine("AIR · LIVE camera error · " + ex.Message);
         }
     }
 
     /// <summary>
     /// Fire-and-forget status post; whoever claimed _heartbeatBusy relies on this method to release
-    /// it on every path.
+    /// it on every path, unless a later live session has reset it already.
     /// </summary>
     private static void SendHeartbeat(RhinoDoc doc, string heartbeatEndpoint)
     {
@@ -201,6 +214,8 @@ internal static class ZenmeNoNativeLive
             lock (Gate) _heartbeatBusy = false;
             return;
         }
+        int session;
+        lock (Gate) session = _session;
         // Saved files report their file name, unsaved ones the document name, falling back to
         // "Untitled".
         var name = string.IsNullOrWhiteSpace(doc.Path)
@@ -224,7 +239,7 @@ internal static class ZenmeNoNativeLive
             }
             finally
             {
-                lock (Gate) _heartbeatBusy = false;
+                lock (Gate) if (session == _session) _heartbeatBusy = false;
             }
         });
     }

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Numerics;
 using System.Text.Json.Nodes;
 using Rhino.Commands;
@@ -70,5 +72,45 @@ public class AgentCommandTests
         Assert.True(Until(() => Camera(live) is [0, 10, 20], session.Host.RaiseIdle));
         Assert.Equal(Result.Success, session.Host.Run("AIRLive"));
         Assert.Contains("AIR · LIVE OFF", session.Output);
+    }
+
+    [Fact]
+    public void AIRLive_turned_off_and_on_while_a_camera_post_is_in_flight_sends_the_view_again()
+    {
+        // A server of the test's own that holds every camera post until released.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+        server.Start();
+        var posts = 0;
+        using var release = new SemaphoreSlim(0);
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await server.GetContextAsync();
+                _ = Task.Run(async () =>
+                {
+                    if (context.Request.Url!.AbsolutePath.EndsWith("/live-view"))
+                    {
+                        Interlocked.Increment(ref posts);
+                        await release.WaitAsync();
+                    }
+                    context.Response.Close();
+                });
+            }
+        });
+        using var agent = new Agent();
+        using var session = new Session(Linked.Replace("{", $"{{ \"server_url\": \"http://127.0.0.1:{port}\","));
+        session.Host.Run("AIRLive");
+        Assert.True(Until(() => Volatile.Read(ref posts) == 1, session.Host.RaiseIdle));
+        session.Host.Run("AIRLive");
+        session.Host.Run("AIRLive");
+        // The first session's post ends before the second session's first idle pass.
+        release.Release(100);
+        Thread.Sleep(500);
+        Assert.True(Until(() => Volatile.Read(ref posts) == 2, session.Host.RaiseIdle));
     }
 }
