@@ -1,13 +1,10 @@
 using System.Net.Http;
 using System.Text.Json;
-using System.Runtime.InteropServices;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
-using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.DocObjects;
-using Rhino.PlugIns;
 using Rhino.UI;
 
 namespace ZenmeNo;

@@ -1,5 +1,3 @@
-using Rhino;
-
 namespace ZenmeNo;
 
 /// <summary>
