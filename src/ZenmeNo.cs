@@ -260,14 +260,14 @@ internal static class ZenmeNoAgentManager {
             Thread.Sleep(200);
             if (IsHealthy(out _)) return true;
         }
-        error = "ZenmeNoAgent did not become ready on http://127.0.0.1:8787";
+        error = "ZenmeNoAgent did not become ready on " + ZenmeNoState.DefaultServer;
         return false;
     }
 
     private static bool IsHealthy(out bool outdated) {
         outdated = false;
         try {
-            using var response = Client.GetAsync("http://127.0.0.1:8787/api/health").GetAwaiter().GetResult();
+            using var response = Client.GetAsync(ZenmeNoState.DefaultServer + "/api/health").GetAwaiter().GetResult();
             if (!response.IsSuccessStatusCode) return false;
             var body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             using var doc = JsonDocument.Parse(body);

@@ -83,7 +83,7 @@ namespace ZenmeNo {
         byte[] data = File.ReadAllBytes(tempPath);
         PutBytes(server + "/api/projects/" + Uri.EscapeDataString(projectId) + "/model.glb", data, "model/gltf-binary");
         // The dirty flag is cleared only after the server accepted the bytes.
-        ZenmeNoState.Set(doc, "model_dirty", "0"); doc.Modified = true;
+        ZenmeNoState.Set(doc, ZenmeNoState.ModelDirtyKey, "0"); doc.Modified = true;
         if (!quiet) { RhinoApp.WriteLine("AIR · MODEL UPDATED"); RhinoApp.WriteLine($"AIR · {originals.Length} objects · {data.Length / 1048576.0:0.0} MB"); }
         return true;
       }
