@@ -25,7 +25,7 @@ namespace ZenmeNo {
 
     /// <summary>Links the current document to a ZenmeNo project and publishes its views and model.</summary>
     internal static Result PublishProject(RhinoDoc doc) {
-      if (!TrySiteFrame(doc, out ZenmeNoSiteFrame frame, out var error)) { RhinoApp.WriteLine("AIR · " + error); return Result.Failure; }
+      if (!TrySiteFrame(doc, out _, out var error)) { RhinoApp.WriteLine("AIR · " + error); return Result.Failure; }
       // Name fallback order is the stored name, then the linked project id, then the file name,
       // then the document name, then "project". The user can still edit the result at the prompt.
       string projectName = ZenmeNoState.Get(doc, "project_name"); if (string.IsNullOrWhiteSpace(projectName)) { projectName = ZenmeNoState.ProjectId(doc); }
@@ -36,13 +36,13 @@ namespace ZenmeNo {
       // Health is checked before anything is persisted, so an unreachable server leaves the
       // document's link state untouched.
       if (!ServerOk(server, out error)) { RhinoApp.WriteLine("AIR · server unavailable · " + error); return Result.Failure; }
-      int views = 0; bool model = false;
+      bool model = false;
       try { PutJson(server + "/api/projects/" + Uri.EscapeDataString(projectId), new Dictionary<string, object?> { ["name"] = projectName }); }
       catch (Exception ex) { RhinoApp.WriteLine("AIR · project creation failed · " + ex.Message); return Result.Failure; }
       // The link is stored only after the server accepted the project PUT; SyncViews and
       // UpdateModel read the id from this state.
       ZenmeNoState.Set(doc, "project_id", projectId); ZenmeNoState.Set(doc, "project_name", projectName); ZenmeNoState.Set(doc, "server_url", server); doc.Modified = true;
-      views = SyncViews(doc, quiet: true);
+      int views = SyncViews(doc, quiet: true);
       // The upload is attempted only when a model source was saved earlier; otherwise publishing
       // still succeeds without a model.
       if (ZenmeNoState.ModelIds(doc).Count > 0) { model = UpdateModel(doc, quiet: true); }
