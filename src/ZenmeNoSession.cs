@@ -1,8 +1,7 @@
 namespace ZenmeNo;
 
 /// <summary>
-/// Records whether live view is wanted; only this flag is shown here, and Start and Stop keep it in
-/// step.
+/// Records whether live view is wanted; ZenmeNoNativeLive.Start and Stop keep it in step.
 /// </summary>
 internal static class ZenmeNoSession
 {
